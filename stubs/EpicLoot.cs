@@ -40,13 +40,37 @@ public static class API
 public static class EpicLoot
 {
   public const string Version = "0.14.13";
+  static readonly Random random = new();
   /// <summary>Equipment, which does not stack, can be magic.</summary>
   public static bool CanBeMagicItem(ItemData item) => item.m_shared.m_maxStackSize == 1;
+  /// <summary>Host: the enchanting table. One effect per rarity step is drawn by weight from the available effects and
+  /// rolled within the rarity's band in steps of its increment.</summary>
+  public static bool Enchant(ItemData item, ItemRarity rarity)
+  {
+    if (!CanBeMagicItem(item)) return false;
+    var magic = new MagicItem { Rarity = rarity, SocketCount = (int)rarity + 1 };
+    for (int n = 0; n <= (int)rarity && MagicItemEffectDefinitions.GetAvailableEffects(item, magic) is { Count: > 0 } pool; n++)
+    {
+      var pick = random.NextDouble() * pool.Sum(d => d.SelectionWeight);
+      var definition = pool.FirstOrDefault(d => (pick -= d.SelectionWeight) < 0) ?? pool[^1];
+      var band = definition.ValuesPerRarity.Get(rarity);
+      magic.Effects.Add(new MagicItemEffect { EffectType = definition.Type, EffectValue = band == null ? 0 : band.MinValue + band.Increment * random.Next((int)((band.MaxValue - band.MinValue) / band.Increment) + 1) });
+    }
+    Changed(item, magic, "Enchant");
+    return true;
+  }
+  /// <summary>Host: the sacrifice check asks every registered filter.</summary>
+  public static bool CanBeSacrificed(ItemData item) => API.SacrificeFilters.Values.All(allowed => allowed(item));
+  internal static void Changed(ItemData item, MagicItem magic, string reason)
+  {
+    magic.Save(item);
+    foreach (var listener in API.MagicItemChangedListeners.ToArray()) listener(item, reason);
+  }
 }
 
 public class MagicItem
 {
-  internal const string Key = "EpicLoot.MagicItem";
+  public const string Key = "EpicLoot.MagicItem";
   public int Version = 1;
   public ItemRarity Rarity;
   public List<MagicItemEffect> Effects = new();
@@ -185,7 +209,7 @@ public static class Shards
 /// <summary>What a shard item carries in its custom data: its colour and rarity, and for the universal shard its effect.</summary>
 public class Shard
 {
-  internal const string Key = "EpicLoot.Shard";
+  public const string Key = "EpicLoot.Shard";
   public ShardType Type;
   public ItemRarity Rarity;
   public MagicItemEffect? Effect;
@@ -207,6 +231,15 @@ public static class ShardSocketManager
     if (shard != null && color != ShardType.Universal)
       effect = Shards.GetShardEffect(equipment, color) is { } definition && definition.ValuesPerRarity.TryGetValue(rarity, out var value) ? new MagicItemEffect { EffectType = definition.EffectType, EffectValue = value } : null;
     return effect != null;
+  }
+  /// <summary>Host: socketing a shard into an item.</summary>
+  public static bool Socket(ItemData equipment, ItemData input, ref string reason)
+  {
+    if (!CanSocket(equipment, input, ref reason) || !ResolveSocketedEffect(equipment, input, out var effect, out var color, out var rarity)) return false;
+    var magic = equipment.GetMagicItem()!;
+    magic.Sockets.Add(new MagicItemSocket { Effect = effect, ShardType = color, SourceRarity = rarity, SourcePrefab = input.m_dropPrefab.name });
+    EpicLoot.Changed(equipment, magic, "Socket");
+    return true;
   }
 }
 }

@@ -1,6 +1,10 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Bootstrap;
+using EpicLoot;
+using EpicLoot.ShardStones;
+using Newtonsoft.Json;
 using SyroNia.EpicShips;
 using UnityEngine;
 using Xunit;
@@ -21,6 +25,32 @@ static class Game
     var host = new GameObject("_GameMain");
     host.AddComponent<ZNet>(); host.AddComponent<ObjectDB>(); host.AddComponent<ZNetScene>(); host.AddComponent<EnvMan>();
     return plugin = Chainloader.Load<EpicShipsPlugin>();
+  }
+
+  internal static ItemDrop.ItemData Item(string prefab) => new() { m_dropPrefab = new GameObject(prefab) };
+  internal static ItemDrop.ItemData Packed(string prefab = "PortableShips_PackedKarve") => Item(prefab);
+
+  /// <summary>Gives the item Epic Loot magic holding these ship effects; gem effects go into sockets.</summary>
+  internal static ItemDrop.ItemData Magic(ItemDrop.ItemData item, params (string key, float value)[] effects)
+  {
+    var magic = new MagicItem { Rarity = ItemRarity.Mythic, SocketCount = 16 };
+    foreach (var (key, value) in effects)
+    {
+      var effect = new MagicItemEffect { EffectType = "FHEpicShips" + key, EffectValue = value };
+      if (!key.StartsWith("Gem")) magic.Effects.Add(effect);
+      else { var type = Enum.Parse<ShardType>(key[3..]); magic.Sockets.Add(new MagicItemSocket { Effect = effect, ShardType = type, SourceRarity = ItemRarity.Mythic, SourcePrefab = Shard(type, ItemRarity.Mythic).m_dropPrefab.name }); }
+    }
+    Assert.True(API.ApplyMagicItemJson(item, JsonConvert.SerializeObject(magic)));
+    return item;
+  }
+
+  /// <summary>A shard item, its prefab known to ObjectDB.</summary>
+  internal static ItemDrop.ItemData Shard(ShardType type, ItemRarity rarity, MagicItemEffect? effect = null)
+  {
+    var shard = Item("Shard" + type);
+    if (!ObjectDB.instance.GetItemPrefab(shard.m_dropPrefab.name)) ObjectDB.instance.m_items.Add(shard.m_dropPrefab);
+    shard.m_customData[EpicLoot.ShardStones.Shard.Key] = JsonConvert.SerializeObject(new Shard { Type = type, Rarity = rarity, Effect = effect });
+    return shard;
   }
 }
 

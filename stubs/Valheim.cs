@@ -78,6 +78,20 @@ public sealed class ZNetScene : MonoBehaviour
   public readonly List<GameObject> m_prefabs = new();
   void Awake() => instance = this;
   public GameObject GetPrefab(string name) => m_prefabs.Find(p => p.name == name);
+  /// <summary>Host: creates a ship of that prefab: its network object, hull, body, float collider and ship.</summary>
+  public Ship SpawnShip(string prefab, Vector3 position)
+  {
+    var ship = new GameObject(prefab);
+    ship.transform.position = position;
+    ship.AddComponent<ZNetView>().m_zdo = new ZDO(prefab.GetStableHashCode(), ZNet.instance.m_uid);
+    ship.AddComponent<WearNTear>().m_health = prefab == "Karve" ? 500 : prefab == "VikingShip" ? 1000 : 3000;
+    ship.AddComponent<Rigidbody>();
+    var hull = ship.AddComponent<Collider>();
+    hull.extents = new Vector3(2, 1, 5);
+    var component = ship.AddComponent<Ship>();
+    component.m_floatCollider = hull;
+    return component;
+  }
 }
 
 public sealed class ObjectDB : MonoBehaviour

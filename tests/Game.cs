@@ -5,6 +5,7 @@ using BepInEx.Bootstrap;
 using EpicLoot;
 using EpicLoot.ShardStones;
 using Newtonsoft.Json;
+using PortableShips;
 using SyroNia.EpicShips;
 using UnityEngine;
 using Xunit;
@@ -27,10 +28,20 @@ static class Game
     return plugin = Chainloader.Load<EpicShipsPlugin>();
   }
 
+  static float nextPlace;
+  /// <summary>Unpacks a Karve holding these effects, far from every other ship, and starts it.</summary>
+  internal static Ship Launch(params (string key, float value)[] effects)
+  {
+    var ship = ShipAddonAPI.Unpack(Magic(Packed(), effects), new Vector3(nextPlace += 1000, 0, 0));
+    Engine.Step(.1f);
+    return ship;
+  }
+  internal static ZDO Zdo(Component ship) => ship.GetComponent<ZNetView>().GetZDO();
+
   internal static ItemDrop.ItemData Item(string prefab) => new() { m_dropPrefab = new GameObject(prefab) };
   internal static ItemDrop.ItemData Packed(string prefab = "PortableShips_PackedKarve") => Item(prefab);
 
-  /// <summary>Gives the item Epic Loot magic holding these ship effects; gem effects go into sockets.</summary>
+  /// <summary>Gives the item Epic Loot magic holding these ship effects, as an Epic Loot change does; gem effects go into sockets.</summary>
   internal static ItemDrop.ItemData Magic(ItemDrop.ItemData item, params (string key, float value)[] effects)
   {
     var magic = new MagicItem { Rarity = ItemRarity.Mythic, SocketCount = 16 };
@@ -41,6 +52,7 @@ static class Game
       else { var type = Enum.Parse<ShardType>(key[3..]); magic.Sockets.Add(new MagicItemSocket { Effect = effect, ShardType = type, SourceRarity = ItemRarity.Mythic, SourcePrefab = Shard(type, ItemRarity.Mythic).m_dropPrefab.name }); }
     }
     Assert.True(API.ApplyMagicItemJson(item, JsonConvert.SerializeObject(magic)));
+    foreach (var listener in API.MagicItemChangedListeners) listener(item, "Test");
     return item;
   }
 

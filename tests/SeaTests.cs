@@ -24,6 +24,17 @@ public sealed class SeaTests : GameTest
     Assert.Equal(1, tailwind.GetWindAngleFactor());
     Assert.Equal(tailwind.m_sailForceFactor, tailwind.GetSailForce(1).z, 5);
     EnvMan.instance.m_windDir = new Vector3(0, 0, 1);
+    var weather = Launch(("Sail", 15), ("GemWhite", 20), ("GemBlack", 10), ("GemLightBlue", 25), ("GemDarkRed", 25), ("GemStormcaller", 20));
+    Assert.Equal(plain.GetSailForce(1).z * 1.35f, weather.GetSailForce(1).z, 5);
+    EnvMan.instance.m_night = true;
+    Assert.Equal(plain.GetSailForce(1).z * 1.25f, weather.GetSailForce(1).z, 5);
+    EnvMan.instance.m_currentEnv.m_name = "ThunderStorm";
+    Damage(weather, Hit(new GameObject("Pirate").AddComponent<Character>(), 10));
+    ShipAddonAPI.BlowHorn(weather);
+    Assert.Equal(plain.GetSailForce(1).z * 1.95f, weather.GetSailForce(1).z, 5);
+    EnvMan.instance.m_night = false;
+    Assert.Equal(plain.GetSailForce(1).z * 2, weather.GetSailForce(1).z, 5);
+    EnvMan.instance.m_currentEnv.m_name = "Clear";
 
     foreach (var ship in new[] { plain, keel })
     {
@@ -52,6 +63,9 @@ public sealed class SeaTests : GameTest
     Assert.Equal(500, Damage(warded, Hit(player, 100)));
     Assert.Equal(400, Damage(warded, Hit(creature, 100)));
     Assert.Equal(500 - 86, Damage(Launch(("Physical", 10), ("Fire", 20)), Hit(creature, 60, 40)), 3);
+    var sea = Launch(("Impact", 20), ("GemFirewalker", 20));
+    Assert.Equal(420, Damage(sea, Hit(null, 100)), 3);
+    Assert.Equal(340, Damage(sea, new HitData { m_hitType = HitData.HitType.AshlandsOcean, m_damage = { m_fire = 100 } }), 3);
 
     var fader = Launch(("GemFader", 10));
     Assert.Equal(150, Damage(fader, Hit(creature, 400)));

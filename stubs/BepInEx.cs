@@ -9,8 +9,8 @@ namespace BepInEx
 [AttributeUsage(AttributeTargets.Class)]
 public sealed class BepInPlugin : Attribute
 {
-  public readonly string GUID, Name, Version;
-  public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
+  public readonly string GUID, Name;
+  public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; }
 }
 
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]

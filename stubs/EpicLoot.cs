@@ -99,7 +99,7 @@ public class MagicItemSocket
 
 public static class ItemDataExtensions
 {
-  public static MagicItem? GetMagicItem(this ItemData item) => item.m_customData.TryGetValue(MagicItem.Key, out var json) ? JsonConvert.DeserializeObject<MagicItem>(json) : null;
+  public static MagicItem? GetMagicItem(this ItemData item) => API.GetMagicItemJson(item) is { Length: > 0 } json ? JsonConvert.DeserializeObject<MagicItem>(json) : null;
 }
 
 public class MagicItemEffectDefinition

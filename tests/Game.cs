@@ -39,7 +39,7 @@ static class Game
   internal static ZDO Zdo(Component ship) => ship.GetComponent<ZNetView>().GetZDO();
 
   internal static ItemDrop.ItemData Item(string prefab) => new() { m_dropPrefab = new GameObject(prefab) };
-  internal static ItemDrop.ItemData Packed(string prefab = "PortableShips_PackedKarve") => Item(prefab);
+  internal static ItemDrop.ItemData Packed() => Item("PortableShips_PackedKarve");
 
   /// <summary>Gives the item Epic Loot magic holding these ship effects, as an Epic Loot change does; gem effects go into sockets.</summary>
   internal static ItemDrop.ItemData Magic(ItemDrop.ItemData item, params (string key, float value)[] effects)

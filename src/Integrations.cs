@@ -59,9 +59,9 @@ namespace SyroNia.EpicShips
             // Copies the configured list so that adding the re-augment cost never changes the
             // shared config.
             __result=cost==null?new List<ItemAmountConfig>{new ItemAmountConfig{Item="Shard"+rarity,Amount=1},new ItemAmountConfig{Item="Dust"+rarity,Amount=1},new ItemAmountConfig{Item="Essence"+rarity,Amount=1}}:cost.Cost.ToList();
-            // The re-augment cost is added only when the effect at this index is not yet
+            // The re-augment cost is added only when the effect at this index is already
             // augmented.
-            if(item.GetMagicItem()!=null&&!item.GetMagicItem().IsEffectAugmented(recipeEffectIndex)){var reCost=EnchantCostsHelper.GetReAugmentCost(item,recipeEffectIndex);if(reCost!=null)__result.Add(reCost);}
+            if(item.GetMagicItem()!=null&&item.GetMagicItem().IsEffectAugmented(recipeEffectIndex)){var reCost=EnchantCostsHelper.GetReAugmentCost(item,recipeEffectIndex);if(reCost!=null)__result.Add(reCost);}
             return false;
         }
     }

@@ -70,12 +70,12 @@ public sealed class EnchantTests : GameTest
     Assert.Equal(new[] { "RunestoneEpic", "DustEpic", "EssenceEpic" }, EnchantCostsHelper.GetEnchantCost(ship, ItemRarity.Epic).Select(c => c.Item));
     Assert.Equal("Sword", Assert.Single(EnchantCostsHelper.GetEnchantCost(Item("Sword"), ItemRarity.Rare)).Item);
 
-    Assert.Equal(new[] { "Tool", "Coins" }, EnchantCostsHelper.GetAugmentCost(ship, ItemRarity.Rare, 0).Select(c => c.Item));
-    Assert.Single(EnchantCostsHelper.Config.AugmentCosts[0].Cost);
+    Assert.Equal("Tool", Assert.Single(EnchantCostsHelper.GetAugmentCost(ship, ItemRarity.Rare, 0)).Item);
     var magic = ship.GetMagicItem()!; magic.AugmentedEffectIndices.Add(0);
     API.ApplyMagicItemJson(ship, JsonConvert.SerializeObject(magic));
-    Assert.Equal("Tool", Assert.Single(EnchantCostsHelper.GetAugmentCost(ship, ItemRarity.Rare, 0)).Item);
-    Assert.Equal(new[] { "ShardEpic", "DustEpic", "EssenceEpic", "Coins" }, EnchantCostsHelper.GetAugmentCost(ship, ItemRarity.Epic, 1).Select(c => c.Item));
+    Assert.Equal(new[] { "Tool", "Coins" }, EnchantCostsHelper.GetAugmentCost(ship, ItemRarity.Rare, 0).Select(c => c.Item));
+    Assert.Single(EnchantCostsHelper.Config.AugmentCosts[0].Cost);
+    Assert.Equal(new[] { "ShardEpic", "DustEpic", "EssenceEpic" }, EnchantCostsHelper.GetAugmentCost(ship, ItemRarity.Epic, 1).Select(c => c.Item));
 
     Assert.Equal("Extract", Assert.Single(EnchantCostsHelper.GetRuneCost(ship, ItemRarity.Rare, RuneActions.Extract)).Item);
     Assert.Equal("Etch", Assert.Single(EnchantCostsHelper.GetRuneCost(ship, ItemRarity.Rare, RuneActions.Etch)).Item);

@@ -55,7 +55,7 @@ public sealed class EpicShipsPlugin : BaseUnityPlugin
         {
             return seconds*Catalog.Reduce(Values(z).Get("Horn"),Values(z).Get("GemPurple"));
         },delegate(ZDO z)
-        {var s=State(z);if(string.IsNullOrEmpty(s.Magic))return;s.HornBurstUntil=Values(z).Get("GemStormcaller")>0?DateTime.UtcNow.AddSeconds(20).Ticks:0;z.Set("SyroNia.EpicShips.State",s.Encode());});
+        {var s=State(z);if(string.IsNullOrEmpty(s.Magic))return;s.HornBurstUntil=Values(z).Get("GemStormcaller")>0?DateTime.UtcNow.AddSeconds(20).Ticks:0;z.Set(ShipMagicState.Key,s.Encode());});
         var voyager=ScriptableObject.CreateInstance<VoyagerStatus>();
         voyager.name="EpicShips_Voyager"; voyager.m_name="Voyager";
         ItemManager.Instance.AddStatusEffect(new Jotunn.Entities.CustomStatusEffect(voyager,false));
@@ -73,7 +73,7 @@ public sealed class EpicShipsPlugin : BaseUnityPlugin
     internal static bool IsShip(ItemData item)=>item!=null&&item.m_dropPrefab&&Catalog.IsShip(item.m_dropPrefab.name);
     internal static ShipMagicState ItemState(ItemData item)
     {
-        var state=ShipMagicState.Decode(item.m_customData.TryGetValue("SyroNia.EpicShips.State",out var v)?v:"");
+        var state=ShipMagicState.Decode(item.m_customData.TryGetValue(ShipMagicState.Key,out var v)?v:"");
         var magic=API.GetMagicItemJson(item);
         // A state that records magic while Epic Loot reports none means the data was lost. This
         // throws instead of saving an empty state over it.
@@ -89,14 +89,14 @@ public sealed class EpicShipsPlugin : BaseUnityPlugin
         // The shield value is kept only while a GemFader effect is present. Otherwise it is reset
         // so a removed gem leaves no shield behind.
         if(state.Values().Get("GemFader")<=0)state.ShieldHealth=0;
-        item.m_customData["SyroNia.EpicShips.State"]=state.Encode();ShipAddonAPI.Require(item,Id);
+        item.m_customData[ShipMagicState.Key]=state.Encode();ShipAddonAPI.Require(item,Id);
     }
     static Cached Read(ZDO zdo)
     {
         // The cache is keyed weakly on the ZDO, so entries vanish with it. The state is decoded
         // again only when the stored string changes, which keeps per-frame lookups cheap.
         var cached=Cache.GetValue(zdo,_=>new Cached());
-        var raw=zdo.GetString("SyroNia.EpicShips.State","");
+        var raw=zdo.GetString(ShipMagicState.Key,"");
         if(cached.Raw!=raw){cached.State=ShipMagicState.Decode(raw);cached.Values=cached.State.Values();cached.Raw=raw;}
         return cached;
     }
@@ -113,7 +113,7 @@ public sealed class EpicShipsPlugin : BaseUnityPlugin
         // The wisp upgrade lives on the ZDO and is gone once the ship is packed. It is copied to
         // the item so Allowed can still check it.
         if(zdo.GetBool("WispUpgraded",false))item.m_customData["SyroNia.EpicShips.HasWisp"]="1";
-        var raw=zdo.GetString("SyroNia.EpicShips.State",""); if(string.IsNullOrEmpty(raw))return;
+        var raw=zdo.GetString(ShipMagicState.Key,""); if(string.IsNullOrEmpty(raw))return;
         var state=ShipMagicState.Decode(raw);
         // A name given through PortableShips is written into the magic DisplayName before the JSON
         // is applied, so the packed item shows it.
@@ -122,30 +122,30 @@ public sealed class EpicShipsPlugin : BaseUnityPlugin
         // A failed apply throws, which leaves the ship unpacked rather than producing an item
         // without its enchantments.
         if(!string.IsNullOrEmpty(state.Magic)&&!API.ApplyMagicItemJson(item,state.Magic))throw new InvalidOperationException("Epic Loot could not restore the ship item's magic data.");
-        item.m_customData["SyroNia.EpicShips.State"]=state.Encode();ShipAddonAPI.Require(item,Id);
+        item.m_customData[ShipMagicState.Key]=state.Encode();ShipAddonAPI.Require(item,Id);
     }
     static void Validate(ItemData item)
     {
         if(!IsShip(item))return;
         // The required-addons list is split on ';'. An item that names this add-on but lacks the
         // state snapshot is refused.
-        if(item.m_customData.TryGetValue("PortableShips.RequiredAddons",out var required)&&required.Split(';').Contains(Id)&&!item.m_customData.ContainsKey("SyroNia.EpicShips.State"))throw new InvalidOperationException("The packed ship's addon snapshot is missing; keep the item for recovery.");
+        if(item.m_customData.TryGetValue("PortableShips.RequiredAddons",out var required)&&required.Split(';').Contains(Id)&&!item.m_customData.ContainsKey(ShipMagicState.Key))throw new InvalidOperationException("The packed ship's addon snapshot is missing; keep the item for recovery.");
         var state=ItemState(item);
         if(string.IsNullOrEmpty(state.Magic))return;
         // Gem prefabs are checked only once ObjectDB exists. Before that, every socket passes.
         foreach(var socket in (IEnumerable<JToken>?)ShipMagicState.ReadObject(state.Magic)["Sockets"]??new JArray())
         {var prefab=(string?)socket?["SourcePrefab"]??"";if(prefab.Length>0&&ObjectDB.instance&&!ObjectDB.instance.GetItemPrefab(prefab))throw new InvalidOperationException("Missing socketed ship gem: "+prefab);}
         // The state is re-encoded so the item carries the validated form.
-        item.m_customData["SyroNia.EpicShips.State"]=state.Encode();ShipAddonAPI.Require(item,Id);
+        item.m_customData[ShipMagicState.Key]=state.Encode();ShipAddonAPI.Require(item,Id);
     }
     static void Restore(ZDO zdo,ItemData item)
     {
-        if(!item.m_customData.ContainsKey("SyroNia.EpicShips.State"))return;
-        var state=ItemState(item); zdo.Set("SyroNia.EpicShips.State",state.Encode());
+        if(!item.m_customData.ContainsKey(ShipMagicState.Key))return;
+        var state=ItemState(item); zdo.Set(ShipMagicState.Key,state.Encode());
     }
     static void Verify(Ship ship,ItemData item)
     {
-        if(!item.m_customData.ContainsKey("SyroNia.EpicShips.State"))return;
+        if(!item.m_customData.ContainsKey(ShipMagicState.Key))return;
         if(!State(ship.GetComponent<ZNetView>().GetZDO()).SameRestoredMagic(ItemState(item)))throw new InvalidOperationException("Enchanted ship restoration failed; item retained for recovery.");
     }
     static void RegisterEffects()

@@ -106,7 +106,7 @@ public sealed class EpicShipsPlugin : BaseUnityPlugin
     /// <summary>
     /// Any prefab other than Karve or VikingShip is treated as 3000 base health.
     /// </summary>
-    internal static float BaseHealth(ZDO zdo)=>zdo.GetPrefab()==StringExtensionMethods.GetStableHashCode("Karve")?500:zdo.GetPrefab()==StringExtensionMethods.GetStableHashCode("VikingShip")?1000:3000;
+    internal static float BaseHealth(ZDO zdo)=>zdo.GetPrefab()=="Karve".GetStableHashCode()?500:zdo.GetPrefab()=="VikingShip".GetStableHashCode()?1000:3000;
     static void Capture(Ship ship,ItemData item)
     {
         var zdo=ship.GetComponent<ZNetView>().GetZDO();
@@ -214,8 +214,8 @@ internal static class PassengerBuffs
         if(aboard&&aboard.Active&&Time.time-boardedSince>=30){Ledger.Grant("Health",AboardValues.Get("VoyagerHealth"),now);Ledger.Grant("Stamina",AboardValues.Get("VoyagerStamina"),now);Ledger.Grant("Eitr",AboardValues.Get("VoyagerEitr"),now);}
         player.m_customData[Saved]=Ledger.Encode();
         var see=player.GetSEMan();
-        if(Ledger.Remaining(now)>0){var status=see.AddStatusEffect(StringExtensionMethods.GetStableHashCode("EpicShips_Voyager"),false) as VoyagerStatus;if(status&&!status.m_icon&&ObjectDB.instance.GetStatusEffect(StringExtensionMethods.GetStableHashCode("Rested")))status.m_icon=ObjectDB.instance.GetStatusEffect(StringExtensionMethods.GetStableHashCode("Rested")).m_icon;}
-        else see.RemoveStatusEffect(StringExtensionMethods.GetStableHashCode("EpicShips_Voyager"),true);
+        if(Ledger.Remaining(now)>0){var status=see.AddStatusEffect("EpicShips_Voyager".GetStableHashCode(),false) as VoyagerStatus;if(status&&!status.m_icon&&ObjectDB.instance.GetStatusEffect("Rested".GetStableHashCode()))status.m_icon=ObjectDB.instance.GetStatusEffect("Rested".GetStableHashCode()).m_icon;}
+        else see.RemoveStatusEffect("EpicShips_Voyager".GetStableHashCode(),true);
         // This resets every tick, so the relief ends once no ship is in range.
         SwimReduction=0;
         foreach(var active in ShipRuntime.All)if(active&&active.Active)

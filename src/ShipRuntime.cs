@@ -30,7 +30,7 @@ internal sealed class ShipRuntime : MonoBehaviour
     if (!Active || Time.time < tick) return; tick = Time.time + 1f;
     try {
       var values = Values;
-      var mist = EffectValues.Get(values, "Mist");
+      var mist = values.Get("Mist");
       foreach (var demister in GetComponentsInChildren<Demister>(true)) {
         if (!demister.m_forceField) continue;
         // The first range seen is remembered as the base, so scaling does not compound on every
@@ -52,7 +52,7 @@ internal sealed class ShipRuntime : MonoBehaviour
         GetComponent<Rigidbody>().linearVelocity.sqrMagnitude > .25f) return;
       // Gems heal sixty times less per percent than Mend. Example: 1000 health, Mend 2 and gem 60
       // gives 20 + 10 = 30 per second.
-      var heal = Wear.m_health * (EffectValues.Get(values, "Mend")/100f + EffectValues.Get(values, "GemLightGreen")/6000f);
+      var heal = Wear.m_health * (values.Get("Mend")/100f + values.Get("GemLightGreen")/6000f);
       var current = View.GetZDO().GetFloat(ZDOVars.s_health, Wear.m_health);
       if (heal > 0 && current > 0 && current < Wear.m_health) {
         var next = Math.Min(Wear.m_health, current + heal);
@@ -79,11 +79,11 @@ internal sealed class ShipRuntime : MonoBehaviour
     var values = Values; var state = EpicShipsPlugin.State(View.GetZDO()); var now = DateTime.UtcNow.Ticks;
     // All bonuses are summed and capped at 100, so propulsion is at most doubled.
     var raw = Catalog.SumCap(100, new[] {
-      EffectValues.Get(values,"Sail"), EnvMan.IsNight() ? EffectValues.Get(values,"GemBlack") : EffectValues.Get(values,"GemWhite"),
+      values.Get("Sail"), EnvMan.IsNight() ? values.Get("GemBlack") : values.Get("GemWhite"),
       EnvMan.instance && EnvMan.instance.GetCurrentEnvironment().m_name.IndexOf("storm", StringComparison.OrdinalIgnoreCase) >= 0 ?
-      EffectValues.Get(values,"GemLightBlue") : 0f,
-      state.BattleUntil > now ? EffectValues.Get(values,"GemDarkRed") : 0f,
-      state.HornBurstUntil > now ? EffectValues.Get(values,"GemStormcaller") : 0f
+      values.Get("GemLightBlue") : 0f,
+      state.BattleUntil > now ? values.Get("GemDarkRed") : 0f,
+      state.HornBurstUntil > now ? values.Get("GemStormcaller") : 0f
     });
     return 1f + raw / 100f;
   }
@@ -112,10 +112,10 @@ internal static class SailPropulsion
     if (!runtime || !runtime.Active) return;
     var values = runtime.Values;
     // Tailwind replaces the force with full forward thrust, whatever the wind direction.
-    if (EffectValues.Get(values, "Tailwind") > 0) __result = __instance.transform.forward * __instance.m_sailForceFactor * sailSize;
-    else if (EffectValues.Get(values, "GemModer") > 0) {
+    if (values.Get("Tailwind") > 0) __result = __instance.transform.forward * __instance.m_sailForceFactor * sailSize;
+    else if (values.Get("GemModer") > 0) {
       // With crosswind the angle factor is lower, so Moder adds more forward thrust.
-      var sideFraction = (1f - __instance.GetWindAngleFactor()) * EffectValues.Get(values, "GemModer") / 100f;
+      var sideFraction = (1f - __instance.GetWindAngleFactor()) * values.Get("GemModer") / 100f;
       __result += __instance.transform.forward * __instance.m_sailForceFactor * sailSize * sideFraction;
     }
     __result *= runtime.Propulsion();
@@ -128,7 +128,7 @@ internal static class TailwindIndicator
   private static void Postfix(Ship __instance, ref float __result)
   {
     var runtime = __instance.GetComponent<ShipRuntime>();
-    if (runtime && runtime.Active && EffectValues.Get(runtime.Values,"Tailwind") > 0) __result = 1f;
+    if (runtime && runtime.Active && runtime.Values.Get("Tailwind") > 0) __result = 1f;
   }
 }
 
@@ -144,9 +144,9 @@ internal static class RowAndDrift
     // between frames.
     __state = new[] { __instance.m_backwardForce, __instance.m_dampingSideway, __instance.m_stearForce };
     var values = runtime.Values;
-    __instance.m_backwardForce *= 1f + Catalog.SumCap(75,new[]{EffectValues.Get(values,"Row"),EffectValues.Get(values,"GemYellow")})/100f;
-    __instance.m_dampingSideway /= Catalog.Reduce(new[]{EffectValues.Get(values,"Drift"),EffectValues.Get(values,"GemGreen")});
-    __instance.m_stearForce *= 1f + Catalog.SumCap(75,new[]{EffectValues.Get(values,"Steer"),EffectValues.Get(values,"GemPink")})/100f;
+    __instance.m_backwardForce *= 1f + Catalog.SumCap(75,new[]{values.Get("Row"),values.Get("GemYellow")})/100f;
+    __instance.m_dampingSideway /= Catalog.Reduce(new[]{values.Get("Drift"),values.Get("GemGreen")});
+    __instance.m_stearForce *= 1f + Catalog.SumCap(75,new[]{values.Get("Steer"),values.Get("GemPink")})/100f;
   }
 
   /// <summary>
@@ -171,7 +171,7 @@ internal static class Steering
     var runtime = __instance.GetComponent<ShipRuntime>();
     if (runtime && runtime.Active) {
       var values = runtime.Values;
-      __instance.m_rudderSpeed *= 1f + Catalog.SumCap(75,new[]{EffectValues.Get(values,"Steer"),EffectValues.Get(values,"GemPink")})/100f;
+      __instance.m_rudderSpeed *= 1f + Catalog.SumCap(75,new[]{values.Get("Steer"),values.Get("GemPink")})/100f;
     }
   }
   private static void Finalizer(Ship __instance, float __state) { __instance.m_rudderSpeed = __state; }

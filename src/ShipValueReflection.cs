@@ -17,12 +17,12 @@ internal static class ShipDamage
     var values = runtime.Values;
     // Returning false with a false result skips the original method, so the hit does no damage at
     // all.
-    if (EffectValues.Get(values, "Immortal") > 0) {
+    if (values.Get("Immortal") > 0) {
       __result = false;
       return false;
     }
     var attacker = hitData?.GetAttacker();
-    if (attacker && attacker.IsPlayer() && EffectValues.Get(values, "PlayerWard") > 0) {
+    if (attacker && attacker.IsPlayer() && values.Get("PlayerWard") > 0) {
       __result = false;
       return false;
     }
@@ -30,15 +30,15 @@ internal static class ShipDamage
     var now = DateTime.UtcNow.Ticks;
     var pirate = attacker && !attacker.IsPlayer() && !attacker.IsTamed();
     if (hitData != null) {
-      if (hitData.m_hitType == HitData.HitType.AshlandsOcean) damage *= Catalog.Reduce(new[]{EffectValues.Get(values, "GemFirewalker")});
+      if (hitData.m_hitType == HitData.HitType.AshlandsOcean) damage *= Catalog.Reduce(new[]{values.Get("GemFirewalker")});
       else {
         var total = hitData.GetTotalDamage();
         if (total > 0f) {
           var physical = hitData.GetTotalPhysicalDamage();
           var fire = hitData.m_damage.m_fire;
-          var physicalFactor = Catalog.Reduce(new[]{EffectValues.Get(values, "Physical"), pirate ? EffectValues.Get(values, "GemBonemass") : 0f});
-          if (!attacker) physicalFactor *= Catalog.Reduce(new[]{EffectValues.Get(values, "Impact"), EffectValues.Get(values, "GemElder")});
-          var fireFactor = Catalog.Reduce(new[]{EffectValues.Get(values, "Fire"), EffectValues.Get(values, "GemOrange")});
+          var physicalFactor = Catalog.Reduce(new[]{values.Get("Physical"), pirate ? values.Get("GemBonemass") : 0f});
+          if (!attacker) physicalFactor *= Catalog.Reduce(new[]{values.Get("Impact"), values.Get("GemElder")});
+          var fireFactor = Catalog.Reduce(new[]{values.Get("Fire"), values.Get("GemOrange")});
           // The factor is the weighted mix of reduced physical, reduced fire and unreduced other
           // damage, never below a quarter. Example: total 100, physical 60 at 0.5, fire 40 at 1
           // gives 0.7.
@@ -51,8 +51,8 @@ internal static class ShipDamage
     if (health <= 0f) return true;
     // The emergency shield only triggers when this hit would drop health under a quarter, the
     // cooldown has expired and no shield is left.
-    if (EffectValues.Get(values, "GemFader") > 0 && health - damage < __instance.m_health * .25f && state.FaderReady <= now && state.ShieldHealth <= 0f) {
-      state.ShieldHealth = __instance.m_health * EffectValues.Get(values, "GemFader") / 100f;
+    if (values.Get("GemFader") > 0 && health - damage < __instance.m_health * .25f && state.FaderReady <= now && state.ShieldHealth <= 0f) {
+      state.ShieldHealth = __instance.m_health * values.Get("GemFader") / 100f;
       state.FaderReady = DateTime.UtcNow.AddMinutes(15).Ticks;
     }
     var absorbed = Math.Min(state.ShieldHealth, damage);
@@ -63,8 +63,8 @@ internal static class ShipDamage
     // State is written back on every hit because the shield, the last-damage time and the battle
     // window all changed.
     runtime.View.GetZDO().Set(ShipMagicState.Key, state.Encode());
-    if (pirate && EffectValues.Get(values, "GemDarkPurple") > 0)
-      __state = new Reflection{Attacker = attacker, Damage = Math.Min(health, damage) * EffectValues.Get(values, "GemDarkPurple") / 100f};
+    if (pirate && values.Get("GemDarkPurple") > 0)
+      __state = new Reflection{Attacker = attacker, Damage = Math.Min(health, damage) * values.Get("GemDarkPurple") / 100f};
     return true;
   }
 
@@ -95,7 +95,7 @@ internal static class IndestructibleShip
   {
     var runtime = __instance.GetComponent<ShipRuntime>();
     // While Immortal is active, skipping Destroy keeps the ship in the world.
-    return !runtime || !runtime.Active || EffectValues.Get(runtime.Values, "Immortal") <= 0;
+    return !runtime || !runtime.Active || runtime.Values.Get("Immortal") <= 0;
   }
 }
 }

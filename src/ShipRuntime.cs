@@ -78,13 +78,13 @@ internal sealed class ShipRuntime : MonoBehaviour
   {
     var values = Values; var state = EpicShipsPlugin.State(View.GetZDO()); var now = DateTime.UtcNow.Ticks;
     // All bonuses are summed and capped at 100, so propulsion is at most doubled.
-    var raw = Catalog.SumCap(100, new[] {
+    var raw = Catalog.SumCap(100,
       values.Get("Sail"), EnvMan.IsNight() ? values.Get("GemBlack") : values.Get("GemWhite"),
       EnvMan.instance && EnvMan.instance.GetCurrentEnvironment().m_name.IndexOf("storm", StringComparison.OrdinalIgnoreCase) >= 0 ?
       values.Get("GemLightBlue") : 0f,
       state.BattleUntil > now ? values.Get("GemDarkRed") : 0f,
       state.HornBurstUntil > now ? values.Get("GemStormcaller") : 0f
-    });
+    );
     return 1f + raw / 100f;
   }
 }
@@ -144,9 +144,9 @@ internal static class RowAndDrift
     // between frames.
     __state = new[] { __instance.m_backwardForce, __instance.m_dampingSideway, __instance.m_stearForce };
     var values = runtime.Values;
-    __instance.m_backwardForce *= 1f + Catalog.SumCap(75,new[]{values.Get("Row"),values.Get("GemYellow")})/100f;
-    __instance.m_dampingSideway /= Catalog.Reduce(new[]{values.Get("Drift"),values.Get("GemGreen")});
-    __instance.m_stearForce *= 1f + Catalog.SumCap(75,new[]{values.Get("Steer"),values.Get("GemPink")})/100f;
+    __instance.m_backwardForce *= 1f + Catalog.SumCap(75,values.Get("Row"),values.Get("GemYellow"))/100f;
+    __instance.m_dampingSideway /= Catalog.Reduce(values.Get("Drift"),values.Get("GemGreen"));
+    __instance.m_stearForce *= 1f + Catalog.SumCap(75,values.Get("Steer"),values.Get("GemPink"))/100f;
   }
 
   /// <summary>
@@ -171,7 +171,7 @@ internal static class Steering
     var runtime = __instance.GetComponent<ShipRuntime>();
     if (runtime && runtime.Active) {
       var values = runtime.Values;
-      __instance.m_rudderSpeed *= 1f + Catalog.SumCap(75,new[]{values.Get("Steer"),values.Get("GemPink")})/100f;
+      __instance.m_rudderSpeed *= 1f + Catalog.SumCap(75,values.Get("Steer"),values.Get("GemPink"))/100f;
     }
   }
   private static void Finalizer(Ship __instance, float __state) { __instance.m_rudderSpeed = __state; }

@@ -30,15 +30,15 @@ internal static class ShipDamage
     var now = DateTime.UtcNow.Ticks;
     var pirate = attacker && !attacker.IsPlayer() && !attacker.IsTamed();
     if (hitData != null) {
-      if (hitData.m_hitType == HitData.HitType.AshlandsOcean) damage *= Catalog.Reduce(new[]{values.Get("GemFirewalker")});
+      if (hitData.m_hitType == HitData.HitType.AshlandsOcean) damage *= Catalog.Reduce(values.Get("GemFirewalker"));
       else {
         var total = hitData.GetTotalDamage();
         if (total > 0f) {
           var physical = hitData.GetTotalPhysicalDamage();
           var fire = hitData.m_damage.m_fire;
-          var physicalFactor = Catalog.Reduce(new[]{values.Get("Physical"), pirate ? values.Get("GemBonemass") : 0f});
-          if (!attacker) physicalFactor *= Catalog.Reduce(new[]{values.Get("Impact"), values.Get("GemElder")});
-          var fireFactor = Catalog.Reduce(new[]{values.Get("Fire"), values.Get("GemOrange")});
+          var physicalFactor = Catalog.Reduce(values.Get("Physical"), pirate ? values.Get("GemBonemass") : 0f);
+          if (!attacker) physicalFactor *= Catalog.Reduce(values.Get("Impact"), values.Get("GemElder"));
+          var fireFactor = Catalog.Reduce(values.Get("Fire"), values.Get("GemOrange"));
           // The factor is the weighted mix of reduced physical, reduced fire and unreduced other
           // damage, never below a quarter. Example: total 100, physical 60 at 0.5, fire 40 at 1
           // gives 0.7.

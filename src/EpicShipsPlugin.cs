@@ -133,7 +133,7 @@ public sealed class EpicShipsPlugin : BaseUnityPlugin
         var state=ItemState(item);
         if(string.IsNullOrEmpty(state.Magic))return;
         // Gem prefabs are checked only once ObjectDB exists. Before that, every socket passes.
-        foreach(var socket in (IEnumerable<JToken>?)ShipMagicState.ReadObject(state.Magic)["Sockets"]??new JArray())
+        foreach(var socket in ShipMagicState.ReadObject(state.Magic)["Sockets"]??new JArray())
         {var prefab=(string?)socket?["SourcePrefab"]??"";if(prefab.Length>0&&ObjectDB.instance&&!ObjectDB.instance.GetItemPrefab(prefab))throw new InvalidOperationException("Missing socketed ship gem: "+prefab);}
         // The state is re-encoded so the item carries the validated form.
         item.m_customData[ShipMagicState.Key]=state.Encode();ShipAddonAPI.Require(item,Id);
@@ -150,8 +150,8 @@ public sealed class EpicShipsPlugin : BaseUnityPlugin
     }
     static void RegisterEffects()
     {
-        foreach(var spec in Catalog.All){var selected=spec;string guard="SyroNia.EpicShips."+spec.Key;
-            API.RegisterMagicEffectRequirement(guard,delegate(ItemData item,object? magic,string type,bool loot,bool augment,bool rune){return Allowed(item,magic as MagicItem,selected);});
+        foreach(var spec in Catalog.All){string guard="SyroNia.EpicShips."+spec.Key;
+            API.RegisterMagicEffectRequirement(guard,delegate(ItemData item,object? magic,string type,bool loot,bool augment,bool rune){return Allowed(item,magic as MagicItem,spec);});
             var def=new MagicItemEffectDefinition{Type=spec.Id,DisplayText=spec.Description,Description=spec.Description,SelectionWeight=spec.Weight,CanBeAugmented=spec.Gem.Length==0,
                 CanBeRunified=spec.Gem.Length==0&&spec.Key!="Immortal"&&spec.Key!="Tailwind",Requirements=new MagicItemEffectRequirements{NoRoll=spec.Gem.Length>0,ExclusiveSelf=true,ExternalRequirements=new()
                 {guard},AllowedRarities=Enumerable.Range(spec.MinimumRarity,6-spec.MinimumRarity).Select(i=>(ItemRarity)i).ToList()}};
@@ -277,28 +277,28 @@ public sealed class VoyagerStatus : StatusEffect
     static void Prefix(Fish fish,Character owner,out CatchState? __state)
     {
         __state=null;if(owner!=Player.m_localPlayer||!fish)return;
-        var drop=((Component)fish).GetComponent<ItemDrop>();if(!drop&&fish.m_pickupItem)drop=fish.m_pickupItem.GetComponent<ItemDrop>();if(!drop)return;
+        var drop=fish.GetComponent<ItemDrop>();if(!drop&&fish.m_pickupItem)drop=fish.m_pickupItem.GetComponent<ItemDrop>();if(!drop)return;
         // Read the unstacked catch template before a vanilla stack change orphans the registered prefab.
         var item=drop.m_itemData.Clone();item.m_dropPrefab=drop.m_itemData.m_dropPrefab?drop.m_itemData.m_dropPrefab:ZNetScene.instance.GetPrefab(drop.gameObject.name.Replace("(Clone)",""));
         if(!item.m_dropPrefab)return;
         // The count before the catch is recorded so the bonus is given only if the catch really
         // reached the inventory.
-        var player=(Player)owner;__state=new(){Player=player,Item=item,Before=((Humanoid)player).GetInventory().CountItems(item.m_shared.m_name),Chance=PassengerBuffs.AboardValues.Get("GemGolden")};
+        var player=(Player)owner;__state=new(){Player=player,Item=item,Before=player.GetInventory().CountItems(item.m_shared.m_name),Chance=PassengerBuffs.AboardValues.Get("GemGolden")};
     }
     static void Postfix(CatchState? __state)
     {
-        if(__state==null||__state.Chance<=0)return;var capture=__state;
-        EpicShipsPlugin.Instance.StartCoroutine(Add(capture));
+        if(__state==null||__state.Chance<=0)return;
+        EpicShipsPlugin.Instance.StartCoroutine(Add(__state));
     }
     static System.Collections.IEnumerator Add(CatchState capture)
     {
         // The catch may arrive a few frames later. This waits up to 3 unscaled seconds for the
         // count to rise, stopping if the player changes.
-        float until=Time.unscaledTime+3;while(capture.Player&&capture.Player==Player.m_localPlayer&&((Humanoid)capture.Player).GetInventory().CountItems(capture.Item.m_shared.m_name)<=capture.Before&&Time.unscaledTime<until)yield return null;
+        float until=Time.unscaledTime+3;while(capture.Player&&capture.Player==Player.m_localPlayer&&capture.Player.GetInventory().CountItems(capture.Item.m_shared.m_name)<=capture.Before&&Time.unscaledTime<until)yield return null;
         // GemGolden is a percentage chance, so 15 gives a 15% roll for one extra fish.
-        if(!capture.Player||capture.Player!=Player.m_localPlayer||((Humanoid)capture.Player).GetInventory().CountItems(capture.Item.m_shared.m_name)<=capture.Before||UnityEngine.Random.value*100>=capture.Chance)yield break;
+        if(!capture.Player||capture.Player!=Player.m_localPlayer||capture.Player.GetInventory().CountItems(capture.Item.m_shared.m_name)<=capture.Before||UnityEngine.Random.value*100>=capture.Chance)yield break;
         // A single copy is added. If the inventory refuses it, the fish drops just above the
         // player so it is never lost.
-        var reward=capture.Item;reward.m_stack=1;if(!((Humanoid)capture.Player).GetInventory().CanAddItem(reward)||!((Humanoid)capture.Player).GetInventory().AddItem(reward))ItemDrop.DropItem(reward,1,capture.Player.transform.position+Vector3.up,Quaternion.identity);
+        var reward=capture.Item;reward.m_stack=1;if(!capture.Player.GetInventory().CanAddItem(reward)||!capture.Player.GetInventory().AddItem(reward))ItemDrop.DropItem(reward,1,capture.Player.transform.position+Vector3.up,Quaternion.identity);
     }
 }

@@ -213,9 +213,9 @@ internal static class PassengerBuffs
         // Voyager bonuses are granted only after 30 seconds aboard the same active ship.
         if(aboard&&aboard.Active&&Time.time-boardedSince>=30){Ledger.Grant("Health",AboardValues.Get("VoyagerHealth"),now);Ledger.Grant("Stamina",AboardValues.Get("VoyagerStamina"),now);Ledger.Grant("Eitr",AboardValues.Get("VoyagerEitr"),now);}
         player.m_customData[Saved]=Ledger.Encode();
-        var see=player.GetSEMan();
-        if(Ledger.Remaining(now)>0){var status=see.AddStatusEffect("EpicShips_Voyager".GetStableHashCode(),false) as VoyagerStatus;if(status&&!status.m_icon&&ObjectDB.instance.GetStatusEffect("Rested".GetStableHashCode()))status.m_icon=ObjectDB.instance.GetStatusEffect("Rested".GetStableHashCode()).m_icon;}
-        else see.RemoveStatusEffect("EpicShips_Voyager".GetStableHashCode(),true);
+        var seMan=player.GetSEMan();
+        if(Ledger.Remaining(now)>0){var status=seMan.AddStatusEffect("EpicShips_Voyager".GetStableHashCode(),false) as VoyagerStatus;if(status&&!status.m_icon&&ObjectDB.instance.GetStatusEffect("Rested".GetStableHashCode()))status.m_icon=ObjectDB.instance.GetStatusEffect("Rested".GetStableHashCode()).m_icon;}
+        else seMan.RemoveStatusEffect("EpicShips_Voyager".GetStableHashCode(),true);
         // This resets every tick, so the relief ends once no ship is in range.
         SwimReduction=0;
         foreach(var active in ShipRuntime.All)if(active&&active.Active)

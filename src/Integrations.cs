@@ -138,15 +138,15 @@ namespace SyroNia.EpicShips
         {
             if(!EpicShipsPlugin.IsShip(equipment))return true;
             bool prepared=ShipAddonAPI.PreparePackedItem(equipment);
-            MagicItem i=equipment.GetMagicItem();
+            MagicItem magic=equipment.GetMagicItem();
             // The socket is accepted only when every check passes. The item must be prepared and
             // magic, the gem must resolve to a catalog effect that the ship allows, and the
             // Immortal and Tailwind effects must not come from the universal shard. A coloured gem
             // must also not match a colour already socketed, while the universal shard is exempt
             // from that duplicate check.
-            if(prepared&&i!=null&&ShardSocketManager.ResolveSocketedEffect(equipment,input,out MagicItemEffect effect,out ShardType color,out _)&&effect!=null&&Catalog.ById.TryGetValue(effect.EffectType,out EffectSpec spec)&&EpicShipsPlugin.Allowed(equipment,i,spec)
+            if(prepared&&magic!=null&&ShardSocketManager.ResolveSocketedEffect(equipment,input,out MagicItemEffect effect,out ShardType color,out _)&&effect!=null&&Catalog.ById.TryGetValue(effect.EffectType,out EffectSpec spec)&&EpicShipsPlugin.Allowed(equipment,magic,spec)
                 &&!(color==UniversalShard&&(spec.Key=="Immortal"||spec.Key=="Tailwind"))
-                &&(color==UniversalShard||i.Sockets.All(s=>s?.ShardType!=color)))return true;
+                &&(color==UniversalShard||magic.Sockets.All(s=>s?.ShardType!=color)))return true;
             // A single combined reason string covers every rejection case.
             reason="This ship cannot accept that effect, duplicate gem, or missing required upgrade.";__result=false;return false;
         }

@@ -83,10 +83,10 @@ internal sealed class ShipMagicState
     seen.Clear();
     foreach (var socket in sockets) if (socket.Type != JTokenType.Null) {
       var effect = socket["Effect"] ?? throw new InvalidDataException("Missing socket effect");
-      var rarity2 = socket["SourceRarity"]?.Value<int?>() ?? -1;
-      if (rarity2 < 0 || rarity2 > 5 || ((string)socket["SourcePrefab"] ?? "").Length > 120)
+      var socketRarity = socket["SourceRarity"]?.Value<int?>() ?? -1;
+      if (socketRarity < 0 || socketRarity > 5 || ((string)socket["SourcePrefab"] ?? "").Length > 120)
         throw new InvalidDataException("Invalid socket source");
-      Check(effect, true, rarity2);
+      Check(effect, true, socketRarity);
     }
   }
 
